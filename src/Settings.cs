@@ -91,7 +91,7 @@ namespace CysaLia.Recycler
 
             // Bound without the local helper and so not admin-only: each player chooses how they
             // are asked to confirm.
-            Confirm = config.Bind("0 - This PC", "Ask before recycling", ConfirmMode.GearOnly, new ConfigDescription(
+            Confirm = config.Bind("0 - This PC", "Ask before recycling", ConfirmMode.Gear, new ConfigDescription(
                 "Ask Yes/No before recycling. Gear = anything that doesn't stack (tools, weapons, armour). Everything = stacks too. Never = recycle on click.",
                 null,
                 new ConfigurationManagerAttributes { Order = order-- }));
