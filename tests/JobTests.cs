@@ -73,7 +73,8 @@ namespace CysaLia.Recycler.Tests
 
             s.Run("shift off", "give ArrowWood 40");
             s.Run("give Torch " + (32 - s.Player.GetInventory().GetAllItems().Count));
-            s.Run(s.Pick("Wood arrow"), "press");
+            s.Pick("Wood arrow");
+            s.Run("press");
             Assert.Equal((20, 50, 28), (s.Count("ArrowWood"), s.Count("Wood"), s.Count("Flint")));
             Assert.Contains("on the ground: Wood x8\n", s.Run("inv"));
         }

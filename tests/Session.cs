@@ -39,11 +39,11 @@ namespace CysaLia.Recycler.Tests
 
         public string Show() => Host.Run("show");
 
-        /// <summary>The pick command for the first row whose label starts with the name.</summary>
+        /// <summary>Picks the first row whose label starts with the name.</summary>
         public string Pick(string name)
         {
             Transform[] rows = Host.Rows();
-            return "pick " + (1 + Array.FindIndex(rows, r => r.Find("name").GetComponent<TMPro.TMP_Text>().text.StartsWith(name)));
+            return Run("pick " + (1 + Array.FindIndex(rows, r => r.Find("name").GetComponent<TMPro.TMP_Text>().text.StartsWith(name))));
         }
 
         public int Count(string prefab) =>
