@@ -214,7 +214,6 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(configPath))
@@ -225,8 +224,6 @@ namespace BepInEx.Configuration
                 else if (!line.StartsWith("#") && eq > 0) fileValues[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1);
             }
         }
-
-        public string ConfigFilePath { get; }
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 

@@ -226,7 +226,6 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct Quaternion
@@ -311,9 +310,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random source = new System.Random();
-
-        public static void InitState(int seed) => source = new System.Random(seed);
+        private static readonly System.Random source = new System.Random();
 
         /// <summary>A float in [min, max].</summary>
         public static float Range(float min, float max) => min + ((float)source.NextDouble() * (max - min));
@@ -331,8 +328,6 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Return = 13,
-        Escape = 27,
         LeftShift = 304,
         RightShift = 303,
     }
