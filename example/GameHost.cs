@@ -188,6 +188,9 @@ namespace RecyclerHost
 
         private string Command(string verb, string[] args, string line)
         {
+            // The popup is modal: the panel under it takes no clicks until it is answered.
+            if (UnifiedPopup.Current != null && new[] { "tab", "pick", "press", "craft" }.Contains(verb))
+                throw new ArgumentException("A popup is open: answer yes or no first.");
             switch (verb)
             {
                 case "at":
