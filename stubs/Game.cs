@@ -485,6 +485,7 @@ public class InventoryGui : MonoBehaviour
     private ItemDrop.ItemData m_craftUpgradeItem;
     private int m_activeGroup;
     private bool m_visible;
+    private static readonly string[] RequirementParts = { "res_icon", "res_name", "res_amount" };
     private readonly List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
     private RecipeDataPair m_selectedRecipe;
 
@@ -743,7 +744,7 @@ public class InventoryGui : MonoBehaviour
             }
             ItemDrop.ItemData res = needs[i].m_resItem.m_itemData;
             int amount = needs[i].GetAmount(quality);
-            foreach (string part in new[] { "res_icon", "res_name", "res_amount" }) slot.Find(part).gameObject.SetActive(true);
+            foreach (string part in RequirementParts) slot.Find(part).gameObject.SetActive(true);
             slot.Find("res_icon").GetComponent<Image>().sprite = res.GetIcon();
             slot.Find("res_name").GetComponent<TMP_Text>().text = Localization.instance.Localize(res.m_shared.m_name);
             TMP_Text amountText = slot.Find("res_amount").GetComponent<TMP_Text>();
@@ -806,7 +807,7 @@ public class InventoryGui : MonoBehaviour
     /// <summary>Empties a requirement slot.</summary>
     public static void HideRequirement(Transform elementRoot)
     {
-        foreach (string part in new[] { "res_icon", "res_name", "res_amount" }) elementRoot.Find(part).gameObject.SetActive(false);
+        foreach (string part in RequirementParts) elementRoot.Find(part).gameObject.SetActive(false);
         UITooltip tooltip = elementRoot.GetComponent<UITooltip>();
         if (tooltip != null) tooltip.m_text = "";
     }
