@@ -186,6 +186,9 @@ internal static class RecycleTab
             return;
         }
         mode = opening;
+        // A click still waiting for its confirmation was asked in the other view, so it confirms
+        // nothing here.
+        pendingItem = null;
         // Activates the panel's UI group at index 3, the same call the game makes when it switches
         // its own groups.
         setActiveGroup.Invoke(gui, new object[] { gui.m_uiGroups[3], true });

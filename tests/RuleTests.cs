@@ -35,6 +35,14 @@ namespace CysaLia.Recycler.Tests
 
             Assert.Contains("Click again to confirm: Flint knife", s.Run("press", "wait 5", "press"));
             Assert.Equal(1, s.Count("KnifeFlint"));
+
+            // A click waiting in the Recycle view is not confirmed by one in the Research view.
+            s.Run("set 1 - General/Only known recipes false", "give ArmorLeatherChest");
+            s.Pick("Leather tunic");
+            s.Run("press", "tab research");
+            s.Pick("Leather tunic");
+            Assert.Contains("Click again to confirm: Leather tunic", s.Run("press"));
+            Assert.Equal(1, s.Count("ArmorLeatherChest"));
         }
 
         [Fact]
