@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using ItemDataItem = ItemDrop.ItemData;
 using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -63,8 +62,8 @@ namespace CysaLia.Recycler
 
         private static HashSet<String> stations;
         private static HashSet<String> researchStations;
-        private static HashSet<ItemDataItem.ItemType> excludedTypes;
-        private static HashSet<ItemDataItem.ItemType> researchExcludedTypes;
+        private static HashSet<ItemDrop.ItemData.ItemType> excludedTypes;
+        private static HashSet<ItemDrop.ItemData.ItemType> researchExcludedTypes;
         private static HashSet<String> blockedItems;
         private static HashSet<String> blockedMaterials;
 
@@ -190,13 +189,13 @@ namespace CysaLia.Recycler
                 || researchStations.Contains(Normalize(Utils.GetPrefabName(station.gameObject)));
         }
 
-        public static Boolean IsExcludedType(ItemDataItem.ItemType type)
+        public static Boolean IsExcludedType(ItemDrop.ItemData.ItemType type)
         {
             Parse();
             return excludedTypes.Contains(type);
         }
 
-        public static Boolean IsResearchExcluded(ItemDataItem.ItemType type)
+        public static Boolean IsResearchExcluded(ItemDrop.ItemData.ItemType type)
         {
             Parse();
             return researchExcludedTypes.Contains(type);
@@ -281,14 +280,14 @@ namespace CysaLia.Recycler
             researchExcludedTypes = TypeSet(ResearchExcludedTypes);
         }
 
-        private static HashSet<ItemDataItem.ItemType> TypeSet(ConfigEntry<String> entry)
+        private static HashSet<ItemDrop.ItemData.ItemType> TypeSet(ConfigEntry<String> entry)
         {
-            var set = new HashSet<ItemDataItem.ItemType>();
+            var set = new HashSet<ItemDrop.ItemData.ItemType>();
             foreach (String part in Split(entry.Value))
             {
                 // Names are matched case-insensitively, and unknown names are warned about and
                 // skipped. Note that Enum.TryParse also accepts numeric text such as "3".
-                if (Enum.TryParse(part, true, out ItemDataItem.ItemType type))
+                if (Enum.TryParse(part, true, out ItemDrop.ItemData.ItemType type))
                 {
                     set.Add(type);
                 }
