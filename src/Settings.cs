@@ -157,8 +157,7 @@ namespace CysaLia.Recycler
 
             // Any change in this file, including one synced from the server, bumps Version and
             // makes the cached sets reparse on the next query.
-            ConfigFile configFile = config;
-            configFile.SettingChanged += (sender, args) => Version++;
+            config.SettingChanged += (sender, args) => Version++;
         }
 
         public static Boolean IsStationAllowed(CraftingStation station)
