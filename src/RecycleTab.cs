@@ -392,7 +392,7 @@ internal static class RecycleTab
 
         // Sized for our rows, never below the game's base size.
         gui.m_recipeListRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical,
-            Mathf.Max((float)listBaseSize.Invoke(gui), pairs.Count * gui.m_recipeListSpace));
+            Mathf.Max(listBaseSize.Invoke(gui), pairs.Count * gui.m_recipeListSpace));
     }
 
     private static List<Entry> RecycleEntries(Player player, CraftingStation station)
@@ -807,7 +807,7 @@ internal static class RecycleTab
     {
         Player player = Player.m_localPlayer;
         // No action while a craft timer is running, matching the hidden button.
-        if (mode == Mode.None || player == null || (float)craftTimer.Invoke(gui) >= 0f)
+        if (mode == Mode.None || player == null || craftTimer.Invoke(gui) >= 0f)
         {
             return;
         }
@@ -880,7 +880,7 @@ internal static class RecycleTab
         {
             // Rechecked when the action really runs: same mode, player present, panel visible, no
             // craft in progress.
-            if (mode != clickedIn || Player.m_localPlayer == null || !InventoryGui.IsVisible() || (float)craftTimer.Invoke(gui) >= 0f)
+            if (mode != clickedIn || Player.m_localPlayer == null || !InventoryGui.IsVisible() || craftTimer.Invoke(gui) >= 0f)
             {
                 return;
             }
