@@ -332,7 +332,7 @@ namespace CysaLia.Recycler
         public static float[] LuckWeights(Player player)
         {
             // Without the skill the factor is 0, leaving the base weights unchanged.
-            float skill = Settings.SkillEnabled.Value && Plugin.RecyclingSkill != 0 && player != null
+            float skill = Settings.SkillEnabled.Value && Plugin.RecyclingSkill != Skills.SkillType.None && player != null
                 ? player.GetSkillFactor(Plugin.RecyclingSkill) : 0f;
             // Weight taken from Crumble is moved to Good, so the total holds except for Jackpot's
             // bonus.
@@ -489,7 +489,7 @@ namespace CysaLia.Recycler
 
             // Stacks count per crafting batch broken down, so one click through a stack earns
             // as much skill as breaking the same amount down one batch at a time.
-            if (luck && Settings.SkillEnabled.Value && Plugin.RecyclingSkill != 0)
+            if (luck && Settings.SkillEnabled.Value && Plugin.RecyclingSkill != Skills.SkillType.None)
             {
                 // Gear earns by quality instead of count; example: 10 arrows in batches of 5 give
                 // worth 2.
