@@ -78,12 +78,12 @@ internal static class RecycleTab
         try
         {
             RectTransform craftTab = (RectTransform)__instance.m_tabCraft.transform;
-            RectTransform fuelTab = (RectTransform)__instance.m_tabUpgrade.transform;
+            RectTransform upgradeTab = (RectTransform)__instance.m_tabUpgrade.transform;
             // The spacing between the game's two tabs, reused so our tabs continue the row.
             // Example: craft at (0,0) and upgrade at (120,0) give a step of (120,0), so the first
             // slot is (240,0).
-            slotStep = fuelTab.anchoredPosition - craftTab.anchoredPosition;
-            firstSlot = fuelTab.anchoredPosition + slotStep;
+            slotStep = upgradeTab.anchoredPosition - craftTab.anchoredPosition;
+            firstSlot = upgradeTab.anchoredPosition + slotStep;
 
             recycleTab = CreateTab(__instance, "GarlaLorTab", "Recycle", Mode.Recycle);
             researchTab = CreateTab(__instance, "ShackResearchTab", "Research", Mode.Research);
@@ -157,11 +157,11 @@ internal static class RecycleTab
     /// </summary>
     private static void StripCopy(GameObject copy, bool keepGamepad)
     {
-        foreach (Localize cut in copy.GetComponentsInChildren<Localize>(true))
+        foreach (Localize localize in copy.GetComponentsInChildren<Localize>(true))
         {
             // DestroyImmediate, not Destroy, so no Localize component runs on the copy and
             // overwrites our label before the frame ends.
-            UnityEngine.Object.DestroyImmediate(cut);
+            UnityEngine.Object.DestroyImmediate(localize);
         }
         if (!keepGamepad)
         {

@@ -232,15 +232,15 @@ namespace CysaLia.Recycler
                     if (req == null || req.m_resItem == null || !req.m_recover || req.m_upgraderResource) continue;
 
                     // GetAmount returns only what one level costs, so the levels are summed.
-                    int made = 0, top = Settings.IncludeUpgrades.Value ? quality : 1;
+                    int cost = 0, top = Settings.IncludeUpgrades.Value ? quality : 1;
                     // Example: costs 10 at level 1 and 5 per later level give 20 at quality 3.
-                    for (int lvl = 1; lvl <= top; lvl++) made += req.GetAmount(lvl);
+                    for (int lvl = 1; lvl <= top; lvl++) cost += req.GetAmount(lvl);
                     // A resource costing nothing at these levels is left out.
-                    if (made <= 0) continue;
+                    if (cost <= 0) continue;
 
                     string prefab = req.m_resItem.name;
-                    // Example: 20 made in a batch of 4 gives PerUnit 5.
-                    double perUnit = (double)made / Math.Max(1, r.m_amount);
+                    // Example: a cost of 20 for a batch of 4 gives PerUnit 5.
+                    double perUnit = (double)cost / Math.Max(1, r.m_amount);
 
                     // A resource listed twice in one recipe adds up.
                     if (cut.TryGetValue(prefab, out Yield yield)) yield.PerUnit += perUnit;
@@ -378,7 +378,7 @@ namespace CysaLia.Recycler
             // Jackpot skips the band and durability and gives the full cap.
             if (outcome == Outcome.Jackpot) return max;
 
-            (float min, float per) band;
+            (float min, float max) band;
             switch (outcome)
             {
                 case Outcome.Poor:   band = Settings.Range(Settings.PoorRange); break;
@@ -390,7 +390,7 @@ namespace CysaLia.Recycler
 
             // Fractional results round up by chance - a lot of small items would
             // otherwise land below one unit and shed nothing at all.
-            double units = yield.PerUnit * count * UnityEngine.Random.Range(band.min, band.per) * durability;
+            double units = yield.PerUnit * count * UnityEngine.Random.Range(band.min, band.max) * durability;
             // Example: 2.3 units gives 2, plus a 30% chance of 3.
             int whole = (int)Math.Floor(units);
             if (UnityEngine.Random.value < units - whole) whole++;

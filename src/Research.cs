@@ -68,10 +68,10 @@ namespace CysaLia.Recycler
 
             List<Recipe> recipes = Recycling.RecipesFor(item);
             int produced = 1;
-            string dropsOf = null;
+            string madeIn = null;
 
             // Only items with no recipe of their own look up fermenter or cooking sources.
-            if (recipes == null && TryMadeFrom(item.m_shared.m_name, out ItemDrop via, out produced, out dropsOf))
+            if (recipes == null && TryMadeFrom(item.m_shared.m_name, out ItemDrop via, out produced, out madeIn))
                 recipes = Recycling.RecipesFor(via.m_itemData.m_shared.m_name);
 
             // Null means no recipe can teach this item.
@@ -101,7 +101,7 @@ namespace CysaLia.Recycler
                 Needed = Math.Max(1, Settings.ResearchCount.Value),
                 CraftedAt = teaches.GetRequiredStation(1),
                 LearnsName = Localization.instance.Localize(learns),
-                MadeIn = dropsOf,
+                MadeIn = madeIn,
             };
         }
 
