@@ -392,7 +392,7 @@ internal static class RecycleTab
 
         // Sized for our rows, never below the game's base size.
         gui.m_recipeListRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical,
-            Mathf.Max(listBaseSize.Invoke(gui), pairs.Count * gui.m_recipeListSpace));
+            Mathf.Max(listBaseSize(gui), pairs.Count * gui.m_recipeListSpace));
     }
 
     private static List<Entry> RecycleEntries(Player player, CraftingStation station)
@@ -513,7 +513,7 @@ internal static class RecycleTab
         {
             // A timer of zero or more means a craft is in progress. Our button is hidden until the
             // craft finishes.
-            bool crafting = craftTimer.Invoke(__instance) >= 0f;
+            bool crafting = craftTimer(__instance) >= 0f;
             button.gameObject.SetActive(!crafting);
             // The craft button is kept disabled so the game's craft cannot be started from our
             // view.
@@ -589,7 +589,7 @@ internal static class RecycleTab
         if (!elsewhere && info.RequiredLevel > 0)
         {
             gui.m_minStationLevelText.text = info.RequiredLevel.ToString();
-            gui.m_minStationLevelText.color = levelOk ? levelBaseColor.Invoke(gui) : Color.red;
+            gui.m_minStationLevelText.color = levelOk ? levelBaseColor(gui) : Color.red;
         }
         // The same conditions, in the same order, pick the tooltip text below, so the tooltip
         // names the first thing that blocks the button.
@@ -807,7 +807,7 @@ internal static class RecycleTab
     {
         Player player = Player.m_localPlayer;
         // No action while a craft timer is running, matching the hidden button.
-        if (mode == Mode.None || player == null || craftTimer.Invoke(gui) >= 0f)
+        if (mode == Mode.None || player == null || craftTimer(gui) >= 0f)
         {
             return;
         }
@@ -880,7 +880,7 @@ internal static class RecycleTab
         {
             // Rechecked when the action really runs: same mode, player present, panel visible, no
             // craft in progress.
-            if (mode != clickedIn || Player.m_localPlayer == null || !InventoryGui.IsVisible() || craftTimer.Invoke(gui) >= 0f)
+            if (mode != clickedIn || Player.m_localPlayer == null || !InventoryGui.IsVisible() || craftTimer(gui) >= 0f)
             {
                 return;
             }
