@@ -942,7 +942,7 @@ internal static class RecycleTab
     private static bool LevelOk(CraftingStation station, RecycleInfo info)
     {
         // The level check applies only when the setting is on. Otherwise any level passes.
-        return !Settings.RequireStationLevel.Value || !(station.GetLevel(true) < info.RequiredLevel);
+        return !Settings.RequireStationLevel.Value || station.GetLevel(true) >= info.RequiredLevel;
     }
 
     /// <summary>
